@@ -39,6 +39,11 @@ public sealed class InstallerService
     private const string SupportUrl = "https://zalbedex.example";
     private const string UninstallKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\HexaguardPro";
     /// <summary>
+    /// Lists the files that install wrote, relative to the install folder; uninstall removes only
+    /// these, so other files in a chosen existing folder stay.
+    /// </summary>
+    private const string InstalledFilesList = "installed-files.txt";
+    /// <summary>
     /// Win32 MoveFileEx flag that defers the operation until the next restart.
     /// </summary>
     private const int MoveFileDelayUntilReboot = 0x4;
@@ -118,6 +123,12 @@ public sealed class InstallerService
             // Must run before the registry step, which only writes an uninstall command for the
             // setup copy if that file exists.
             CopySetupExecutable(installDirectory);
+            var installedFiles = HasAdjacentPayload(payloadDirectory)
+                ? Directory.GetFiles(payloadDirectory, "*", SearchOption.AllDirectories).Select(file => Path.GetRelativePath(payloadDirectory, file))
+                : ["HexaguardPro.exe"];
+            File.WriteAllLines(
+                Path.Combine(installDirectory, InstalledFilesList),
+                installedFiles.Concat(["desktop.png", "desktop.ico", "HexaguardPro.Setup.exe", InstalledFilesList]));
 
             if (options.CreateDesktopShortcut)
             {
@@ -277,8 +288,9 @@ public sealed class InstallerService
         progress(new InstallerProgress(42, "HexaguardPro.exe wird aus dem Setup entpackt."));
         // The file is created at the executable path directly, since this source holds only the
         // executable.
+        using var payloadStream = payloadResource.Stream;
         using var targetStream = File.Create(targetExecutable);
-        payloadResource.Stream.CopyTo(targetStream);
+        payloadStream.CopyTo(targetStream);
         progress(new InstallerProgress(67, "Programmdateien wurden installiert."));
     }
 
@@ -290,8 +302,9 @@ public sealed class InstallerService
             throw new InvalidOperationException("Das Desktop-Icon Asset desktop.png konnte nicht geladen werden.");
         }
 
+        using var resourceStream = resource.Stream;
         using var targetStream = File.Create(targetPath);
-        resource.Stream.CopyTo(targetStream);
+        resourceStream.CopyTo(targetStream);
     }
 
     private static void CopySetupExecutable(string installDirectory)
@@ -414,7 +427,12 @@ public sealed class InstallerService
         // The running uninstaller can sit inside the install folder and cannot delete its own
         // file.
         var currentExecutable = Environment.ProcessPath;
-        foreach (var file in Directory.GetFiles(installDirectory, "*", SearchOption.AllDirectories))
+        // Only the files that install listed are removed; without the list no file is removed.
+        var installedFilesList = Path.Combine(installDirectory, InstalledFilesList);
+        var installedFiles = File.Exists(installedFilesList)
+            ? File.ReadAllLines(installedFilesList).Select(file => Path.Combine(installDirectory, file)).Where(File.Exists)
+            : [];
+        foreach (var file in installedFiles)
         {
             if (!string.IsNullOrWhiteSpace(currentExecutable) &&
                 file.Equals(currentExecutable, StringComparison.OrdinalIgnoreCase))
@@ -431,7 +449,7 @@ public sealed class InstallerService
         }
 
         // A child path is longer than its parent, so sorting by length descending deletes the
-        // deepest folders first.
+        // deepest folders first; a folder that still holds other files stays.
         var subDirectories = Directory.GetDirectories(installDirectory, "*", SearchOption.AllDirectories)
             .OrderByDescending(static path => path.Length);
 
