@@ -102,9 +102,10 @@ public sealed class InstallerService
             var payloadDirectory = GetPayloadDirectory();
             // A Payload folder beside the setup wins over the embedded resource, which only holds
             // the single executable.
+            IEnumerable<string> installedFiles = ["HexaguardPro.exe"];
             if (HasAdjacentPayload(payloadDirectory))
             {
-                CopyPayload(payloadDirectory, installDirectory, progress);
+                installedFiles = CopyPayload(payloadDirectory, installDirectory, progress);
             }
             else
             {
@@ -123,9 +124,6 @@ public sealed class InstallerService
             // Must run before the registry step, which only writes an uninstall command for the
             // setup copy if that file exists.
             CopySetupExecutable(installDirectory);
-            var installedFiles = HasAdjacentPayload(payloadDirectory)
-                ? Directory.GetFiles(payloadDirectory, "*", SearchOption.AllDirectories).Select(file => Path.GetRelativePath(payloadDirectory, file))
-                : ["HexaguardPro.exe"];
             File.WriteAllLines(
                 Path.Combine(installDirectory, InstalledFilesList),
                 installedFiles.Concat(["desktop.png", "desktop.ico", "HexaguardPro.Setup.exe", InstalledFilesList]));
@@ -246,7 +244,7 @@ public sealed class InstallerService
         }
     }
 
-    private static void CopyPayload(string sourceDirectory, string targetDirectory, Action<InstallerProgress> progress)
+    private static List<string> CopyPayload(string sourceDirectory, string targetDirectory, Action<InstallerProgress> progress)
     {
         // Recursive listing; paths relative to the source keep the subfolder layout under the
         // target.
@@ -256,6 +254,8 @@ public sealed class InstallerService
             throw new InvalidOperationException("Der Installations-Payload enthält keine Dateien.");
         }
 
+        // The copied paths, relative to the target, go into the list that uninstall removes.
+        var copiedFiles = new List<string>();
         for (var index = 0; index < files.Length; index++)
         {
             var sourcePath = files[index];
@@ -270,11 +270,14 @@ public sealed class InstallerService
 
             // Overwrite is on, so reinstalling replaces existing files.
             File.Copy(sourcePath, targetPath, true);
+            copiedFiles.Add(relativePath);
             // Maps file progress onto 22 to 67 percent; with 4 files the first gives 22 +
             // Round(11.25) = 33 and the last 22 + 45 = 67.
             var percent = 22 + (int)Math.Round((index + 1) / (double)files.Length * 45);
             progress(new InstallerProgress(percent, "Installiere " + relativePath));
         }
+
+        return copiedFiles;
     }
 
     private static void CopyEmbeddedPayload(string targetExecutable, Action<InstallerProgress> progress)
